@@ -764,7 +764,7 @@ namespace GarmeZo
 							m_comments = mStmt.fetch("reason");
 
 						m_comments = MyConvert.Left(m_comments, 24);
-						m_line = string.Format("{0}  {1}.{2} {3} {4}  {5}    {6} {7}",
+						string m_line = string.Format("{0}  {1}.{2} {3} {4}  {5}    {6} {7}",
 										   MyConvert.Right(pcnt.ToString(), 3),
 										   mStmt.fetch("mfg_root"),
 										   mStmt.fetch("mfg_proc"),
@@ -798,6 +798,7 @@ namespace GarmeZo
 						AddToDownload("{0}/ P# MO Number PR     Qty    Done   Alloy   Dia. Comments                 ***%0D/", m_station);
 
 					while (more) {
+						string m_line;
 						if (rStmt.fetch("mfg_root") == string.Empty)
 							m_line = string.Format("{0} - Inactive - ", rStmt.fetch("workcenter"));
 						else {
@@ -986,6 +987,12 @@ namespace GarmeZo
 					}
 
 					if (gotjob) {
+						// For an existing schedule row, the id comes from the lookup, before mStmt
+						// is reused for a mounted job. For a copied row it was already set from
+						// the new identity.
+						if (m_odonem == -1)
+							m_odonem = mStmt.ifetch("id");
+
 						// The "D" reading is used as the count left on the machine from the
 						// previous job.
 						m_ofrom = GetCounts(rStmt.fetch("machine"), "D");
@@ -1039,11 +1046,6 @@ namespace GarmeZo
 								Symix.Write(xdata, "J4", "Funct 12", rStmt);
 							}
 						} else {
-							// For an existing schedule row, the id comes from the lookup. For a
-							// copied row it was already set from the new identity.
-							if (m_odonem == -1)
-								m_odonem = mStmt.ifetch("id");
-
 							// Counts found with no job mounted are logged as C04 residue, so they
 							// are not credited to the new job.
 							if (m_ofrom > 0) {
