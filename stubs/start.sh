@@ -23,6 +23,7 @@ if [ "$mode" = test ] || [ ! -f "$svcbin/GarmeZo.exe" ] || [ ! -f "$root/stubs/p
 	dotnet build -v q -nologo "$root/stubs/SqlServer/SqlServer.csproj" || exit 1
 	dotnet build -v q -nologo "$root/stubs/Devices/Devices.csproj" || exit 1
 	gcc -shared -fPIC -o "$root/stubs/ptyshim.so" "$root/stubs/ptyshim.c" -ldl || exit 1
+	[ "$mode" = test ] && { dotnet build -v q -nologo "$root/tests/GarmeZo.Tests/GarmeZo.Tests.csproj" || exit 1; }
 fi
 
 [ "$mode" = test ] && rm -rf "$run"
