@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the service with its stand-ins: the SQL Server stand-in on the schema, the two serial
 # lines (socat pty pairs linked as COM16 and COM20), the Opto and LINX stand-ins on their device
-# ends, then the service under mono-service (MONO_IOMAP=all, the pty LD_PRELOAD library).
+# ends (each in a session of its own, so that Ctrl-C reaches the service first), then the service
+# under mono-service (MONO_IOMAP=all, the pty LD_PRELOAD library).
 #   bash stubs/start.sh          builds if needed and runs the service in run/ until Ctrl-C
 #   bash stubs/start.sh stop     stops it: the service through OnStop, then the stand-ins
 #   bash stubs/start.sh test     the same stand-ins in a fresh run-test/, then the tests
@@ -44,19 +45,19 @@ stop() {
 trap 'stop; exit 130' INT TERM
 trap stop EXIT
 
-dotnet "$root/stubs/SqlServer/$stubbin/SqlServer.dll" --db "$run/garmezo.db" --schema "$root/src/GarmeZo/schema.sql" >"$run/sqlserver.log" 2>&1 &
+setsid dotnet "$root/stubs/SqlServer/$stubbin/SqlServer.dll" --db "$run/garmezo.db" --schema "$root/src/GarmeZo/schema.sql" >"$run/sqlserver.log" 2>&1 &
 pids+=($!)
-socat pty,raw,echo=0,link="$run/COM16" pty,raw,echo=0,link="$run/opto.dev" &
+setsid socat pty,raw,echo=0,link="$run/COM16" pty,raw,echo=0,link="$run/opto.dev" &
 pids+=($!)
-socat pty,raw,echo=0,link="$run/COM20" pty,raw,echo=0,link="$run/linx.dev" &
+setsid socat pty,raw,echo=0,link="$run/COM20" pty,raw,echo=0,link="$run/linx.dev" &
 pids+=($!)
 for i in $(seq 100); do
 	[ -e "$run/opto.dev" ] && [ -e "$run/linx.dev" ] && (: </dev/tcp/127.0.0.1/1433) 2>/dev/null && break
 	sleep 0.1
 done
-dotnet "$root/stubs/Devices/$stubbin/Devices.dll" opto "$run/opto.dev" "$run/opto.in" "$run/opto.out" &
+setsid dotnet "$root/stubs/Devices/$stubbin/Devices.dll" opto "$run/opto.dev" "$run/opto.in" "$run/opto.out" &
 pids+=($!)
-dotnet "$root/stubs/Devices/$stubbin/Devices.dll" linx "$run/linx.dev" "$run/linx.in" "$run/linx.out" &
+setsid dotnet "$root/stubs/Devices/$stubbin/Devices.dll" linx "$run/linx.dev" "$run/linx.in" "$run/linx.out" &
 pids+=($!)
 
 export MONO_IOMAP=all
