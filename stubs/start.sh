@@ -38,8 +38,9 @@ stop() {
 		kill "$svc" 2>/dev/null
 		wait "$svc" 2>/dev/null
 	fi
-	kill "${pids[@]}" 2>/dev/null
-	wait 2>/dev/null
+	exec 2>/dev/null
+	kill "${pids[@]}"
+	wait
 	rm -f "$run/start.pid"
 }
 trap 'stop; exit 130' INT TERM

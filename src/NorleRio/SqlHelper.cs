@@ -37,7 +37,7 @@ namespace NorleRio
             else if (value is string)
                 s = "'" + ((string)value).Replace("'", "''") + "'";
             else if (value is DateTime)
-                s = string.Format("{{ts '{0:yyyy-MM-dd HH:mm:ss}'}}", value);
+                s = string.Format(CultureInfo.InvariantCulture, "{{ts '{0:yyyy-MM-dd HH:mm:ss}'}}", value);
             else if (value is bool)
                 s = ((bool)value) ? "1" : "0";
             else

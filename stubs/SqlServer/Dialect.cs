@@ -22,29 +22,28 @@ static class Dialect
 	/// ODBC date escapes become the text that datetimes are stored as, IDENT_CURRENT reads
 	/// SQLite's sequence table, and INFORMATION_SCHEMA.TABLES comes from sqlite_master.
 	/// </summary>
-	public static string Rewrite(string sql, string database)
+	public static string Rewrite(string sql)
 	{
 		sql = Regex.Replace(sql, @"\{\s*ts\s+'([^']*)'\s*\}", "'$1'", RegexOptions.IgnoreCase);
 		sql = Regex.Replace(sql, @"\{\s*d\s+'([^']*)'\s*\}", "'$1 00:00:00'", RegexOptions.IgnoreCase);
 		sql = Regex.Replace(sql, @"IDENT_CURRENT\s*\(\s*'(\w+)'\s*\)", "(SELECT seq FROM sqlite_sequence WHERE name = '$1')", RegexOptions.IgnoreCase);
-		sql = Regex.Replace(sql, @"INFORMATION_SCHEMA\.TABLES", Tables(database), RegexOptions.IgnoreCase);
+		sql = Regex.Replace(sql, @"INFORMATION_SCHEMA\.TABLES", _ => Tables, RegexOptions.IgnoreCase);
 		Match m = Regex.Match(sql, @"^\s*EXEC\s+sys\.sp_(columns|indexes|indexcolumns)_managed\b", RegexOptions.IgnoreCase);
 		if (m.Success)
-			sql = Catalog(m.Groups[1].Value.ToLowerInvariant(), database);
+			sql = Catalog(m.Groups[1].Value.ToLowerInvariant());
 		return sql;
 	}
 
-	static string Quote(string s) => "'" + s.Replace("'", "''") + "'";
-
-	static string Tables(string database) =>
-		$"(SELECT {Quote(database)} AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, " +
+	// The session's database name is the parameter $catalog.
+	const string Tables =
+		"(SELECT $catalog AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, " +
 		"CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE " +
 		"FROM sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite%')";
 
 	// The table restriction in parameter @Table; the others narrow by the parameter named.
-	static string Catalog(string proc, string database)
+	static string Catalog(string proc)
 	{
-		string cat = Quote(database);
+		string cat = "$catalog";
 		string tables = "FROM sqlite_master t WHERE t.type = 'table' AND t.name NOT LIKE 'sqlite%' " +
 			"AND (@Table IS NULL OR t.name = @Table COLLATE NOCASE)";
 		string type = "lower(CASE WHEN instr(c.type, '(') > 0 THEN substr(c.type, 1, instr(c.type, '(') - 1) ELSE c.type END)";

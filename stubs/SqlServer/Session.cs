@@ -298,7 +298,9 @@ class Session
 		try
 		{
 			using var cmd = db.CreateCommand();
-			cmd.CommandText = Dialect.Rewrite(sql, database);
+			cmd.CommandText = Dialect.Rewrite(sql);
+			if (cmd.CommandText.Contains("$catalog"))
+				cmd.Parameters.AddWithValue("$catalog", database);
 			foreach (var a in args ?? new List<KeyValuePair<string, object>>())
 				cmd.Parameters.AddWithValue(a.Key, Bind(a.Value));
 			foreach (string name in new[] { "@Table", "@Column", "@Name", "@ConstraintName" })

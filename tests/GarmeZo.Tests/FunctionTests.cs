@@ -81,7 +81,7 @@ namespace GarmeZo.Tests
             DateTime signedIn = At.AddHours(6);
             Plant.Sql("UPDATE employee SET date = @p0 WHERE emp_id = @p1", signedIn, "E" + n);
             Assert.Equal("01-02:/EIt seems you did not sign in!?!/\r", Execute("O1", n, "   "));
-            Plant.Sql("INSERT INTO data (emp_id, date, shift, workcenter, stime, etime) VALUES (@p0, @p1, '01', @p2, 700, 1530)", "E" + n, signedIn, "G" + n);
+            Plant.Sql("INSERT INTO data (emp_id, date, shift, workcenter, stime, etime) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", "E" + n, signedIn, "01", "G" + n, 700, 1530);
             long symix = Plant.Mark(Plant.SymixDat);
 
             Assert.Equal("01-02:/YEmp" + n + "% Bye, hope to see you soon./\r", Execute("O1", n, "DPT"));
@@ -115,7 +115,7 @@ namespace GarmeZo.Tests
 
             int employees = Convert.ToInt32(Plant.Scalar("SELECT COUNT(*) FROM employee"));
             Execute("14", from, "Plant closes at noon".PadRight(35));
-            Assert.Equal(employees, Plant.Scalar("SELECT COUNT(*) FROM empmsgs WHERE RTRIM(message) = 'Plant closes at noon'"));
+            Assert.Equal(employees, Plant.Scalar("SELECT COUNT(*) FROM empmsgs WHERE RTRIM(message) = @p0", "Plant closes at noon"));
         }
 
         [Fact]
@@ -161,20 +161,20 @@ namespace GarmeZo.Tests
         {
             int n = Plant.Unique();
             Plant.Job(n, "A01", true);
-            Plant.Sql("INSERT INTO workschd (workcenter, priority, mfg_root, mfg_proc, strand, status, act_count, tot_count, count) VALUES (@p0, 2, @p1, '20', 4, 'W00', 0, 0, 0)", "WC0" + n, "00000" + n);
+            Plant.Sql("INSERT INTO workschd (workcenter, priority, mfg_root, mfg_proc, strand, status, act_count, tot_count, count) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p6, @p6)", "WC0" + n, 2, "00000" + n, "20", 4.0, "W00", 0);
             Plant.Feed("opto", "M" + n + " 15");
             long symix = Plant.Mark(Plant.SymixDat);
             Assert.Equal(string.Format("01-02:/YEmp{0}MO <00000{0} 20>% On Drawer {0}./\r", n), Pumped("41", n, JobFields(n, "20"), new TList<string>()));
 
-            DataRow old = Plant.Row("SELECT * FROM workschd WHERE workcenter = @p0 AND mfg_proc = '10'", "WC0" + n);
+            DataRow old = Plant.Row("SELECT * FROM workschd WHERE workcenter = @p0 AND mfg_proc = @p1", "WC0" + n, "10");
             Assert.Equal("C02", old["status"]);
             Assert.Equal(115, old["tot_count"]);
             Assert.Equal(DBNull.Value, old["sdate"]);
-            DataRow now = Plant.Row("SELECT * FROM workschd WHERE workcenter = @p0 AND mfg_proc = '20'", "WC0" + n);
+            DataRow now = Plant.Row("SELECT * FROM workschd WHERE workcenter = @p0 AND mfg_proc = @p1", "WC0" + n, "20");
             Assert.Equal("S01", now["status"]);
             Assert.Equal(900, now["stime"]);
             Assert.Equal("20", Plant.Scalar("SELECT mfg_proc FROM workcntr WHERE workcenter = @p0", "WC0" + n));
-            Assert.Equal(15, Plant.Scalar("SELECT count FROM workdata WHERE workcenter = @p0 AND status = 'C02'", "WC0" + n));
+            Assert.Equal(15, Plant.Scalar("SELECT count FROM workdata WHERE workcenter = @p0 AND status = @p1", "WC0" + n, "C02"));
             string[] lines = Plant.Since(Plant.SymixDat, symix).Replace("\r", "").Trim().Split('\n');
             Assert.Equal(2, lines.Length);
             Assert.StartsWith(string.Format("\"AAJ\" \"0{0}WC\" \"3\"", n), lines[1]);
@@ -200,7 +200,7 @@ namespace GarmeZo.Tests
         {
             int n = Plant.Unique();
             Plant.Job(n, "S02", true);
-            Plant.Sql("INSERT INTO reasons (code, reason) VALUES ('D05', 'Die change')");
+            Plant.Sql("INSERT INTO reasons (code, reason) VALUES (@p0, @p1)", "D05", "Die change");
             string fields = "WC0" + n + " 05";
             Assert.Equal(string.Format("01-02:/Y01-02:MO <00000{0} 10>% On Drawer {0}/\r", n), Execute("42", n, fields));
             Assert.Equal("A01", Plant.Scalar("SELECT status FROM workschd WHERE workcenter = @p0", "WC0" + n));
@@ -208,7 +208,7 @@ namespace GarmeZo.Tests
             Execute("42", n, fields);
             Assert.Equal("A01", Plant.Scalar("SELECT status FROM workschd WHERE workcenter = @p0", "WC0" + n));
 
-            Plant.Sql("UPDATE workschd SET status = 'S01' WHERE workcenter = @p0", "WC0" + n);
+            Plant.Sql("UPDATE workschd SET status = @p0 WHERE workcenter = @p1", "S01", "WC0" + n);
             Execute("42", n, fields);
             DataRow schd = Plant.Row("SELECT * FROM workschd WHERE workcenter = @p0", "WC0" + n);
             Assert.Equal("D05", schd["status"]);
@@ -252,8 +252,8 @@ namespace GarmeZo.Tests
             int n = Plant.Unique();
             Plant.Job(n, "A01", false);
             foreach (string proc in new[] { "05", "10", "20", "30" })
-                Plant.Sql("INSERT INTO routee (mfg_root, mfg_proc, workcenter, qty_in, qty_out, qty_done, rtext1) VALUES (@p0, @p1, @p2, 0, 0, 0, @p3)",
-                    "00000" + n, proc, "WC0" + n, "Step " + proc);
+                Plant.Sql("INSERT INTO routee (mfg_root, mfg_proc, workcenter, qty_in, qty_out, qty_done, rtext1) VALUES (@p0, @p1, @p2, @p3, @p3, @p3, @p4)",
+                    "00000" + n, proc, "WC0" + n, 0.0, "Step " + proc);
             TList<string> download = new TList<string>();
             Assert.Equal("01-02:/YEmp" + n + "% F7 MO info request executed./\r", Execute("71", "E" + n, At, "00000" + n + "    10", download));
 

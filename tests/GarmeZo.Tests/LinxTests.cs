@@ -49,7 +49,7 @@ namespace GarmeZo.Tests
         {
             int n = Plant.Unique();
             Plant.Job(n, "A01", true);
-            Plant.Sql("INSERT INTO empmsgs (sent_from, sent_date, sent_to, message) VALUES ('0000', @p0, @p1, 'Shift meeting at ten')", At, "E" + n);
+            Plant.Sql("INSERT INTO empmsgs (sent_from, sent_date, sent_to, message) VALUES (@p0, @p1, @p2, @p3)", "0000", At, "E" + n, "Shift meeting at ten");
             long sent = Plant.Mark("linx.out");
             LinxHandler linx = new LinxHandler();
             linx.LinxPort = Plant.LinxLine();

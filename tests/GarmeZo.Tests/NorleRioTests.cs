@@ -45,10 +45,10 @@ namespace GarmeZo.Tests
             SqlStmt stmt = new SqlStmt(conn);
             Assert.True(stmt.DoSQL("INSERT INTO reasons (code, reason) VALUES ('T01', 'In a transaction')"));
             Assert.True(conn.InTransaction());
-            Assert.Equal(0, Plant.Scalar("SELECT COUNT(*) FROM reasons WHERE code = 'T01'"));
+            Assert.Equal(0, Plant.Scalar("SELECT COUNT(*) FROM reasons WHERE code = @p0", "T01"));
             conn.EndTransaction();
             Assert.False(conn.InTransaction());
-            Assert.Equal(1, Plant.Scalar("SELECT COUNT(*) FROM reasons WHERE code = 'T01'"));
+            Assert.Equal(1, Plant.Scalar("SELECT COUNT(*) FROM reasons WHERE code = @p0", "T01"));
             conn.Close();
         }
 
@@ -58,7 +58,7 @@ namespace GarmeZo.Tests
             SqlConn conn = new SqlConn("MainConn");
             MessLog log = new MessLog("statements");
             conn.Mess = log;
-            Plant.Sql("INSERT INTO reasons (code, reason) VALUES ('R01', 'First'), ('R02', 'Second')");
+            Plant.Sql("INSERT INTO reasons (code, reason) VALUES (@p0, @p1), (@p2, @p3)", "R01", "First", "R02", "Second");
             SqlStmt rows = new SqlStmt(conn), other = new SqlStmt(conn);
 
             Assert.True(rows.DoSQL("SELECT * FROM reasons WHERE code LIKE 'R0%' ORDER BY code"));

@@ -31,7 +31,7 @@ namespace GarmeZo.Tests
             if (Convert.ToInt32(Scalar("SELECT COUNT(*) FROM opto")) == 0)
             {
                 Sql("INSERT INTO opto (program) VALUES (@p0), (@p0), (@p0)", "GREENING");
-                Sql("INSERT INTO shifts (shift, stime, etime) VALUES ('01', 700, 1530)");
+                Sql("INSERT INTO shifts (shift, stime, etime) VALUES (@p0, @p1, @p2)", "01", 700, 1530);
             }
         }
 
@@ -81,13 +81,13 @@ namespace GarmeZo.Tests
         /// </summary>
         public static void Job(int n, string status, bool mounted)
         {
-            Sql("INSERT INTO employee (emp_id, first_name, last_name, date, shift, workcenter, stime, etime) VALUES (@p0, @p1, 'Tester', @p2, '01', @p3, 700, 1530)",
-                "E" + n, "Emp" + n, new DateTime(2026, 1, 1), "WC0" + n);
-            Sql("INSERT INTO workcntr (workcenter, group_name, machine, descript, mfg_root, mfg_proc, direct, conversion, shiftstart, shiftlen) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, 1, 2.5, 600, 800)",
-                "WC0" + n, "G" + n, "M00" + n, "Drawer " + n, mounted ? "00000" + n : "        ", mounted ? "10" : "  ");
-            Sql("INSERT INTO workschd (workcenter, priority, mfg_root, mfg_proc, strand, diameter, qty_tot, comments, sdate, stime, status, reason, act_count, tot_count, count) VALUES (@p0, 1, @p1, '10', 4, 0.25, 1000, '', @p2, 600, @p3, 'Start', 100, 100, 0)",
-                "WC0" + n, "00000" + n, new DateTime(2026, 12, 1), status);
-            Sql("INSERT INTO jobe (mfg_root, qty_order, heat, ctry_orig, item) VALUES (@p0, 1500, 'H1', 'USA', 'WIRE')", "00000" + n);
+            Sql("INSERT INTO employee (emp_id, first_name, last_name, date, shift, workcenter, stime, etime) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7)",
+                "E" + n, "Emp" + n, "Tester", new DateTime(2026, 1, 1), "01", "WC0" + n, 700, 1530);
+            Sql("INSERT INTO workcntr (workcenter, group_name, machine, descript, mfg_root, mfg_proc, direct, conversion, shiftstart, shiftlen) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
+                "WC0" + n, "G" + n, "M00" + n, "Drawer " + n, mounted ? "00000" + n : "        ", mounted ? "10" : "  ", true, 2.5, 600, 800);
+            Sql("INSERT INTO workschd (workcenter, priority, mfg_root, mfg_proc, strand, diameter, qty_tot, comments, sdate, stime, status, reason, act_count, tot_count, count) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11, @p12, @p12, @p13)",
+                "WC0" + n, 1, "00000" + n, "10", 4.0, 0.25, 1000.0, "", new DateTime(2026, 12, 1), 600, status, "Start", 100, 0);
+            Sql("INSERT INTO jobe (mfg_root, qty_order, heat, ctry_orig, item) VALUES (@p0, @p1, @p2, @p3, @p4)", "00000" + n, 1500.0, "H1", "USA", "WIRE");
         }
 
         /// <summary>
