@@ -55,7 +55,11 @@ class Session
 				Send(((MemoryStream)w.BaseStream).ToArray());
 			}
 		}
-		catch (IOException) { }
+		catch (Exception ex)
+		{
+			if (ex is not IOException)
+				Console.Error.WriteLine("connection dropped: " + ex.Message);
+		}
 		finally
 		{
 			db.Dispose();
@@ -319,9 +323,9 @@ class Session
 			Done(body, finalDone, results == 0 ? DoneCount : (ushort)0, 0, Math.Max(rdr.RecordsAffected, 0));
 			w.Write(((MemoryStream)body.BaseStream).ToArray());
 		}
-		catch (SqliteException ex)
+		catch (Exception ex)
 		{
-			Error(w, 50000 + ex.SqliteErrorCode, ex.Message);
+			Error(w, 50000 + ((ex as SqliteException)?.SqliteErrorCode ?? 0), ex.Message);
 			Done(w, finalDone, DoneError, 0, 0);
 		}
 	}
