@@ -13,10 +13,5 @@ namespace CommLibrary
             : base(container)
         {
         }
-
-        public bool Write(string cmd, out string response)
-        {
-            return Transact(cmd, out response, false);
-        }
     }
 }

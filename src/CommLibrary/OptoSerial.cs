@@ -13,10 +13,6 @@ namespace CommLibrary
         {
         }
 
-        public bool Write(string cmd, out string response)
-        {
-            return Transact(cmd, out response, false);
-        }
         /// <summary>
         /// With mustReply set (the polls and Z commands) a reply that does not come is a failure.
         /// </summary>

@@ -74,6 +74,14 @@ namespace CommLibrary.Protocols
         }
 
         /// <summary>
+        /// Sends cmd and reads its reply; a reply that does not come in time is an empty one.
+        /// </summary>
+        public bool Write(string cmd, out string response)
+        {
+            return Transact(cmd, out response, false);
+        }
+
+        /// <summary>
         /// Sends cmd and reads its reply without the '\r'. A time-out gives an empty reply, and is
         /// a failure only when mustReply is set; a port that fails is always one.
         /// </summary>
