@@ -12,13 +12,14 @@ namespace NorleRio
     {
         public enum dbType { SqlServer };
 
-        private dbType fType;
         private List<string> names = new List<string>();
         private List<string> values = new List<string>();
 
+        /// <summary>
+        /// SQL Server is the only kind of database written for.
+        /// </summary>
         public SqlHelper(dbType type)
         {
-            fType = type;
         }
         public void Clear()
         {
