@@ -28,10 +28,10 @@ namespace GarmeZo
         {
             SqlStmt stmt = new SqlStmt("MainConn");
             stmt.Mess = Global.messLog;
-            // The workdata row is chosen by the last identity issued for the download table, so
-            // this must run after the matching download insert and reads whatever identity is
+            // The workdata row is chosen by the last identity issued for the workdata table, so
+            // this must run after the matching workdata insert and reads whatever identity is
             // current at that moment.
-            stmt.DoSQL("SELECT IDENT_CURRENT ('download') AS ident");
+            stmt.DoSQL("SELECT IDENT_CURRENT ('workdata') AS ident");
             int download_id = (int)stmt.ifetch("ident");
             stmt.DoSQL(string.Format("SELECT * FROM workdata WHERE id = {0}", download_id));
 

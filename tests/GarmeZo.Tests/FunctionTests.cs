@@ -177,7 +177,8 @@ namespace GarmeZo.Tests
             Assert.Equal(15, Plant.Scalar("SELECT count FROM workdata WHERE workcenter = @p0 AND status = @p1", "WC0" + n, "C02"));
             string[] lines = Plant.Since(Plant.SymixDat, symix).Replace("\r", "").Trim().Split('\n');
             Assert.Equal(2, lines.Length);
-            Assert.StartsWith(string.Format("\"AAJ\" \"0{0}WC\" \"3\"", n), lines[1]);
+            Assert.Equal(string.Format("\"AAJ\" \"0{0}WC\" \"3\" \"120126\" \"060000\" \"{0}-000\" 010", n), lines[0]);
+            Assert.StartsWith(string.Format("\"AAJ\" \"0{0}WC\" \"3\" \"121426\" \"090000\"", n), lines[1]);
         }
 
         [Fact]
