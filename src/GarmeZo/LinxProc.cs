@@ -455,12 +455,10 @@ namespace GarmeZo
 					string m_where = string.Empty;
 					if (m_subtype == "2") {
 						rStmt.DoSQL(string.Format("SELECT COUNT(*) AS cnt FROM empmsgs WHERE sent_to = '{0}' and read_date IS NOT NULL", SqlQuote(xdata.Empid)));
-						m_lowid = rStmt.ifetch("cnt");
 						// For old messages, skipping all but the last seven read messages shows
 						// the most recent seven. When there are seven or fewer, m_lowid is 0 and
 						// all of them are shown.
-						if (m_lowid > 7)
-							m_lowid -= 7;
+						m_lowid = Math.Max(rStmt.ifetch("cnt") - 7, 0);
 
 						m_where = "SELECT * FROM empmsgs WHERE sent_to = '{0}' AND read_date IS NOT NULL";
 					} else

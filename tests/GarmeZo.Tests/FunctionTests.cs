@@ -112,6 +112,10 @@ namespace GarmeZo.Tests
             download.Clear();
             Execute("11", "E" + to, At, "", download);
             Assert.Equal("01-02:/@%09No New Messages.%0D/", download[1]);
+            download.Clear();
+            Execute("12", "E" + to, At, "", download);
+            Assert.StartsWith("01-02:/FROM:E" + from + " Emp" + from + " Tester DATE:12\\14\\26 TIME:09:00", download[1]);
+            Assert.Equal("01-02:/@%09<Check the 2\\3 spool>%0D%0D/", download[2]);
 
             int employees = Convert.ToInt32(Plant.Scalar("SELECT COUNT(*) FROM employee"));
             Execute("14", from, "Plant closes at noon".PadRight(35));
