@@ -297,10 +297,9 @@ namespace GarmeZo
 					break;
 					// Lunch Enter
 				case "2":
-					// Lunch and break are allowed only while the stored sign-in date is not
-					// earlier than the frame time. The code relies on the stored value being later
-					// than the current time while the employee is signed in.
-					if (empStmt.dtfetch("date") >= xdata.Date) {
+					// Lunch and break are allowed only while the stored sign-in is on the frame's
+					// day: signed in today means signed in, an earlier day means signed out.
+					if (empStmt.dtfetch("date").Date >= xdata.Date.Date) {
 						Symix.Write(xdata, "T3", "Funct 2", null);
 						m_line = string.Format("Y{0}% Have a nice LUNCH!", m_empName);
 					} else
@@ -308,7 +307,7 @@ namespace GarmeZo
 					break;
 					// Break Enter
 				case "3":
-					if (empStmt.dtfetch("date") >= xdata.Date) {
+					if (empStmt.dtfetch("date").Date >= xdata.Date.Date) {
 						Symix.Write(xdata, "T5", "Funct 3", null);
 
 						m_line = string.Format("Y{0}% Have a nice BREAK!", m_empName);
@@ -398,9 +397,9 @@ namespace GarmeZo
 			}
 
 			if (m_line.StartsWith("E")) {
-				// A stored date earlier than the frame time means there is no open sign-in, so the
-				// reply just confirms the employee is signed out.
-				if (empStmt.dtfetch("date") < xdata.Date) {
+				// A stored sign-in on a day before the frame's means there is no open sign-in, so
+				// the reply just confirms the employee is signed out.
+				if (empStmt.dtfetch("date").Date < xdata.Date.Date) {
 					m_line = string.Format("Y{0}% You are signed out!", m_empName);
 				} else {
 					SqlStmt upStmt = new SqlStmt(mConn);

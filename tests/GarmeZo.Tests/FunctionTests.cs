@@ -69,6 +69,8 @@ namespace GarmeZo.Tests
             Assert.Equal("01-02:/EShift <99> is not valid!% You must specify a valid shift code./\r", Execute("I1", n, "99 **** **** DPT WC0" + n));
             Assert.Equal("01-02:/EWork Center <XX0000> is not valid!/\r", Execute("I1", n, "01 **** **** DPT XX0000"));
             Assert.Equal("01-02:/EYou are not signed in!/\r", Execute("I2", n, ""));
+            Plant.Sql("UPDATE employee SET date = @p0 WHERE emp_id = @p1", At.AddHours(-2), "E" + n);
+            Assert.Equal("01-02:/YEmp" + n + "% Hi, how are you today?/\r", Execute("I2", n, ""));
             Plant.Sql("UPDATE employee SET date = @p0 WHERE emp_id = @p1", At.AddHours(8), "E" + n);
             Assert.Equal("01-02:/EYou are already signed in!/\r", Execute("I4", n, "01 **** **** WC0" + n));
         }
@@ -78,7 +80,7 @@ namespace GarmeZo.Tests
         {
             int n = Plant.Unique();
             Plant.Job(n, "A01", true);
-            DateTime signedIn = At.AddHours(6);
+            DateTime signedIn = At.AddHours(-2);
             Plant.Sql("UPDATE employee SET date = @p0 WHERE emp_id = @p1", signedIn, "E" + n);
             Assert.Equal("01-02:/EIt seems you did not sign in!?!/\r", Execute("O1", n, "   "));
             Plant.Sql("INSERT INTO data (emp_id, date, shift, workcenter, stime, etime) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", "E" + n, signedIn, "01", "G" + n, 700, 1530);
@@ -89,7 +91,7 @@ namespace GarmeZo.Tests
             Assert.NotEqual(1530, Plant.Scalar("SELECT etime FROM data WHERE emp_id = @p0", "E" + n));
             Assert.Equal(string.Format("\"AAT\" \"E{0}\" \"2\" \"121426\" \"090000\"\n\"AAJ\" \"E{0}\" \"7\" \"121426\" \"090000\" \"DPT\"\n", n),
                 Plant.Since(Plant.SymixDat, symix).Replace("\r", ""));
-            Plant.Sql("UPDATE employee SET date = @p0 WHERE emp_id = @p1", At.AddHours(-1), "E" + n);
+            Plant.Sql("UPDATE employee SET date = @p0 WHERE emp_id = @p1", At.AddDays(-1), "E" + n);
             Assert.Equal("01-02:/YEmp" + n + "% You are signed out!/\r", Execute("O1", n, "   "));
         }
 
