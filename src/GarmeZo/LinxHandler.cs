@@ -64,6 +64,8 @@ namespace GarmeZo
 
         private void ProcPoll(string msg)
         {
+            if (msg != string.Empty)
+                m_timeout = false;
             if (m_online)
             {
                 // Once online, a "*" reply only bumps the counter and skips all other handling.
@@ -84,7 +86,7 @@ namespace GarmeZo
             }
 
             // An empty reply is treated as a timeout, and the message is logged only on the first
-            // one in a row. m_timeout is never cleared here.
+            // one in a row, until a reply (a "*" as well) clears m_timeout.
             if (msg == string.Empty)
             {
                 if (!m_timeout)

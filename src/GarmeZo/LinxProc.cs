@@ -187,8 +187,9 @@ namespace GarmeZo
 		}
 
 		/// <summary>
-		/// Handles sign-in, lunch, break and manual login. Starting with "Y" means any subtype not
-		/// listed falls through to the unread-message greeting.
+		/// Handles sign-in, lunch, break and manual login. A line left at its starting "Y" (sign-in,
+		/// manual login, or a subtype not listed) gets the unread-message greeting; any other
+		/// reply is kept.
 		/// </summary>
 		void ProcIn(string data) {
 			string m_jc = " ", m_shift, m_wcntr;
@@ -320,8 +321,8 @@ namespace GarmeZo
 						m_line = "EYou are already signed in!";
 					else {
 						m_wcntr = data.Substring(44, 6);
-						// s3 was never queried in this subtype, so the "****" fallback reads from
-						// a statement that has no row.
+						// Four asterisks take the default time of the employee's own shift.
+						s3.DoSQL(string.Format("SELECT * FROM shifts WHERE shift = '{0}'", SqlQuote(empStmt.fetch("shift"))));
 						int m_btime = data.Substring(34, 4) == "****" ? s3.ifetch("stime") : MyConvert.ToInt32(data.Substring(34, 2)) * 100 + MyConvert.ToInt32(data.Substring(36, 2));
 
 						int m_hr = MyConvert.ToInt32(data.Substring(39, 2));
@@ -344,6 +345,7 @@ namespace GarmeZo
 						upStmt.DoSQL(helper.BuildUpdate("UPDATE employee", string.Format("WHERE emp_id = '{0}'", SqlQuote(xdata.Empid))));
 
 						Symix.Write(xdata, "T7", "Funct 4", null);
+						helper.Add("emp_id", empStmt.fetch("emp_id"));
 						upStmt.DoSQL(helper.BuildInsert("INSERT INTO data"));
 					}
 
@@ -351,7 +353,7 @@ namespace GarmeZo
 			}
 
 			// Check for Unread Messages
-			if (!m_line.StartsWith("E")) {
+			if (m_line == "Y") {
 				rStmt.DoSQL(string.Format("SELECT COUNT(*) AS cnt FROM empmsgs WHERE sent_to = '{0}' and read_date IS NULL", SqlQuote(xdata.Empid)));
 				int cnt = rStmt.ifetch("cnt");
 				if (cnt == 0)
@@ -647,7 +649,7 @@ namespace GarmeZo
 													  xdata.Date.ToString(DATE_STR)));
 				while (more) {
 					// Skips the main work center already shown. A work center with no matching
-					// schedule keeps the sline text from the previous line.
+					// schedule shows MO:none.
 					if ((rStmt.fetch("workcenter") != empStmt.fetch("workcenter")) && (rStmt.fetch("shift") == empStmt.fetch("shift"))) {
 						if (mStmt.DoSQL(string.Format("SELECT * FROM workcntr, workschd WHERE workcntr.workcenter = '{0}' and workcntr.workcenter = workschd.workcenter and  workcntr.mfg_root = workschd.mfg_root and workcntr.mfg_proc = workschd.mfg_proc",
 				                                      SqlQuote(rStmt.fetch("workcenter")))))
@@ -655,6 +657,8 @@ namespace GarmeZo
 						        	     mStmt.fetch("mfg_root"),
 			                        	 mStmt.fetch("mfg_proc"),
 		        	                    mStmt.fetch("status"));
+						else
+							sline = string.Format("%09MO:none%09%09  ---");
 						AddToDownload("{0}/%09Work Center:{1}{2}%09{3} {4}%0D/",
 						              m_station,
 						              rStmt.fetch("workcenter"),
@@ -1123,7 +1127,7 @@ namespace GarmeZo
 									upStmt.DoSQL(helper.BuildUpdate("UPDATE workschd", string.Format("WHERE id = {0}", mStmt.ifetch("id"))));
 								}
 
-								m_line = string.Format("Y{0}MO <{1} {2}>% On {3}", m_station, m_moroot, m_moproc, rStmt.fetch("descript"));
+								m_line = string.Format("Y{0}MO <{1} {2}>% On {3}", m_empName, m_moroot, m_moproc, rStmt.fetch("descript"));
 							}
 						}
 					} else

@@ -83,6 +83,7 @@ namespace GarmeZo
                     else
                     {
                         Global.messLog.Flush("Opto message too short: {0}", msg);
+                        data = null;
                     }
                 }
                 catch (Exception ex)
@@ -603,6 +604,7 @@ namespace GarmeZo
 
             linxSerial.Close();
             optoSerial.Close();
+            mConn.Close();
             Global.messLog.Flush("Opto and Linx process stopped");
         }
     }

@@ -74,6 +74,7 @@ namespace GarmeZo
             }
 
             optoSerial.Close();
+            linxSerial.Close();
         }
 
         protected override void Dispose(bool disposing)

@@ -70,7 +70,11 @@ namespace GarmeZo.Tests
             Assert.Equal("01-02:/EWork Center <XX0000> is not valid!/\r", Execute("I1", n, "01 **** **** DPT XX0000"));
             Assert.Equal("01-02:/EYou are not signed in!/\r", Execute("I2", n, ""));
             Plant.Sql("UPDATE employee SET date = @p0 WHERE emp_id = @p1", At.AddHours(-2), "E" + n);
-            Assert.Equal("01-02:/YEmp" + n + "% Hi, how are you today?/\r", Execute("I2", n, ""));
+            Assert.Equal("01-02:/YEmp" + n + "% Have a nice LUNCH!/\r", Execute("I2", n, ""));
+            Assert.Equal("01-02:/YEmp" + n + "% Hi, how are you today?/\r", Execute("I4", n, "01 **** **** WC0" + n));
+            DataRow manual = Plant.Row("SELECT * FROM data WHERE emp_id = @p0 AND shift = @p1", "E" + n, "MI");
+            Assert.Equal(700, manual["stime"]);
+            Assert.Equal(1530, manual["etime"]);
             Plant.Sql("UPDATE employee SET date = @p0 WHERE emp_id = @p1", At.AddHours(8), "E" + n);
             Assert.Equal("01-02:/EYou are already signed in!/\r", Execute("I4", n, "01 **** **** WC0" + n));
         }
