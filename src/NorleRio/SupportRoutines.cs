@@ -214,22 +214,37 @@ namespace NorleRio
                         Mess.Flush("StartTransaction: " + Ex.Message);
                 }
         }
-        public void EndTransaction()
+        /// <summary>
+        /// Commits the open transaction. A failed commit is rolled back, kept in LastError and
+        /// returns false.
+        /// </summary>
+        public bool EndTransaction()
         {
-            // Commit failures are only logged, and trans is still cleared, so the caller never
-            // sees a rollback.
+            bool result = true;
             if (trans != null)
                 try
                 {
                     trans.Commit();
-                    trans.Dispose();
                 }
                 catch (Exception Ex)
                 {
+                    result = false;
+                    LastError = Ex.Message;
                     if (Mess != null)
                         Mess.Flush("EndTransaction: " + Ex.Message);
+                    try
+                    {
+                        trans.Rollback();
+                    }
+                    catch
+                    { ;}
+                }
+                finally
+                {
+                    trans.Dispose();
                 }
             trans = null;
+            return result;
         }
         public bool InTransaction()
         {
@@ -501,11 +516,10 @@ namespace NorleRio
                 {
                     mDr.DataRow = dr;
                     string sch;
-                    // With all set, names are prefixed with the value of the restriction column as
-                    // "owner.".
+                    // With all set, names are prefixed with the owner as "owner.".
                     if (all)
                     {
-                        sch = mDr.sfetch(restName);
+                        sch = mDr.sfetch("TABLE_SCHEMA");
                         if (sch.Length > 0)
                             sch += ".";
                     }
@@ -521,8 +535,12 @@ namespace NorleRio
                 } //foreach
                 dt = null;
             }
-            catch
-            { ;}
+            catch (Exception Ex)
+            {
+                LastError = Ex.Message;
+                if (Mess != null)
+                    Mess.Flush("GetTableNames: " + Ex.Message);
+            }
             return ts.ToArray();
         } //GetTableNames
         public string GetOwner(string tableName)

@@ -53,8 +53,8 @@ namespace NorleRio
                 // The check-then-move sequence is not atomic, so a file created in between makes
                 // File.Move throw, and that exception is swallowed.
                 while (myFile.Exists(tFilename))
-                    tFilename = Path.GetDirectoryName(tFilename) + @"\" + fname + "_" + (i++).ToString()
-                        + Path.GetExtension(tFilename);
+                    tFilename = Path.Combine(Path.GetDirectoryName(tFilename), fname + "_" + (i++).ToString()
+                        + Path.GetExtension(tFilename));
 
             }
             try

@@ -49,6 +49,11 @@ namespace GarmeZo.Tests
             conn.EndTransaction();
             Assert.False(conn.InTransaction());
             Assert.Equal(1, Plant.Scalar("SELECT COUNT(*) FROM reasons WHERE code = @p0", "T01"));
+
+            conn.StartTransaction();
+            conn.dbConnection.Close();
+            Assert.False(conn.EndTransaction());
+            Assert.NotEqual("", conn.LastError);
             conn.Close();
         }
 
