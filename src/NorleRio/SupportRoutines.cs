@@ -498,8 +498,7 @@ namespace NorleRio
                     dbConnect();
                 DataTable dt = null;
                 string collName = view ? "Views" : "Tables";
-                string restName = string.Empty;
-                string[] restricted = GetRestrictions(ref collName, owner, ref restName);
+                string[] restricted = GetRestrictions(ref collName, owner);
                 // When a filter by owner finds nothing, the whole collection is read instead.
                 if (all || (restricted.Length == 0))
                 {
