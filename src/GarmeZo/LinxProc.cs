@@ -431,7 +431,7 @@ namespace GarmeZo
 		void ProcF1(string data) {
 			SqlStmt rStmt = new SqlStmt(mConn);
 			SqlStmt rStmt2 = new SqlStmt(mConn);
-			SqlHelper upStmt = new SqlHelper(SqlHelper.dbType.SqlServer);
+			SqlHelper helper = new SqlHelper(SqlHelper.dbType.SqlServer);
 
 			m_line = string.Empty;
 
@@ -453,7 +453,7 @@ namespace GarmeZo
 								  empStmt.fetch("last_name"));
 
 					int m_lowid = 0;
-					string m_where = string.Empty;
+					string m_query = string.Empty;
 					if (m_subtype == "2") {
 						rStmt.DoSQL(string.Format("SELECT COUNT(*) AS cnt FROM empmsgs WHERE sent_to = '{0}' and read_date IS NOT NULL", SqlQuote(xdata.Empid)));
 						// For old messages, skipping all but the last seven read messages shows
@@ -461,12 +461,12 @@ namespace GarmeZo
 						// all of them are shown.
 						m_lowid = Math.Max(rStmt.ifetch("cnt") - 7, 0);
 
-						m_where = "SELECT * FROM empmsgs WHERE sent_to = '{0}' AND read_date IS NOT NULL";
+						m_query = "SELECT * FROM empmsgs WHERE sent_to = '{0}' AND read_date IS NOT NULL";
 					} else
-						m_where = "SELECT * FROM empmsgs WHERE sent_to = '{0}' AND read_date IS NULL";
+						m_query = "SELECT * FROM empmsgs WHERE sent_to = '{0}' AND read_date IS NULL";
 
 					int cnt = 0;
-					bool more = rStmt.DoSQL(string.Format(m_where, SqlQuote(xdata.Empid)));
+					bool more = rStmt.DoSQL(string.Format(m_query, SqlQuote(xdata.Empid)));
 					while (more) {
 						cnt++;
 						// Rows up to m_lowid are skipped. At most seven rows are shown after that,
@@ -500,12 +500,12 @@ namespace GarmeZo
 
 							rStmt2.DoSQL("SELECT IDENT_CURRENT ('download') AS ident");
 							rStmt2.ifetch("ident");
-							upStmt.Clear();
+							helper.Clear();
 							// Showing a message marks it read with the frame time. This applies to
 							// old messages too, so their read date moves forward each time they
 							// are viewed.
-							upStmt.Add("read_date", xdata.Date);
-							rStmt2.DoSQL(upStmt.BuildUpdate("UPDATE empmsgs", string.Format("WHERE id = {0}", rStmt.ifetch("id"))));
+							helper.Add("read_date", xdata.Date);
+							rStmt2.DoSQL(helper.BuildUpdate("UPDATE empmsgs", string.Format("WHERE id = {0}", rStmt.ifetch("id"))));
 						}
 
 						more = rStmt.dbSkip();
@@ -525,12 +525,12 @@ namespace GarmeZo
 						// The message text is 35 characters. Slashes are turned into backslashes
 						// because '/' separates fields in the reply frame.
 						string msg = data.Substring(36, 35).Replace("/", "\\");
-						upStmt.Clear();
-						upStmt.Add("sent_from", xdata.Empid);
-						upStmt.Add("sent_date", xdata.Date);
-						upStmt.Add("sent_to", m_toempid);
-						upStmt.Add("message", msg);
-						rStmt.DoSQL(upStmt.BuildInsert("INSERT INTO empmsgs"));
+						helper.Clear();
+						helper.Add("sent_from", xdata.Empid);
+						helper.Add("sent_date", xdata.Date);
+						helper.Add("sent_to", m_toempid);
+						helper.Add("message", msg);
+						rStmt.DoSQL(helper.BuildInsert("INSERT INTO empmsgs"));
 					} else
 						m_line = string.Format("EEmployee ID <{0}> does not exist.", m_toempid);
 
@@ -540,12 +540,12 @@ namespace GarmeZo
 					// A broadcast writes one message row per employee, including the sender.
 					more = rStmt.DoSQL("SELECT emp_id FROM employee");
 					while (more) {
-						upStmt.Clear();
-						upStmt.Add("sent_from", xdata.Empid);
-						upStmt.Add("sent_date", xdata.Date);
-						upStmt.Add("sent_to", rStmt.fetch("emp_id"));
-						upStmt.Add("message", bmsg);
-						rStmt2.DoSQL(upStmt.BuildInsert("INSERT INTO empmsgs"));
+						helper.Clear();
+						helper.Add("sent_from", xdata.Empid);
+						helper.Add("sent_date", xdata.Date);
+						helper.Add("sent_to", rStmt.fetch("emp_id"));
+						helper.Add("message", bmsg);
+						rStmt2.DoSQL(helper.BuildInsert("INSERT INTO empmsgs"));
 
 						more = rStmt.dbSkip();
 					}
@@ -588,8 +588,6 @@ namespace GarmeZo
 													  xdata.Date.ToString(DATE_STR),
 													  MyConvert.HrMin(xdata.Date)));
 				if (more) {
-					string m_shifit = rStmt.fetch("shift");
-
 					AddToDownload("{0}/Date:{1}%09%09Shift:{2}%09Start:{3}%09Finish:{4}%0D%0D/",
 								  m_station,
 								  SpecialDate(xdata.Date),
@@ -606,7 +604,7 @@ namespace GarmeZo
 					string m_line;
 					while (more) {
 						if (!mStmt.DoSQL(string.Format("SELECT * FROM workcntr, workschd WHERE workcntr.workcenter = '{0}' and workcntr.workcenter = workschd.workcenter and  workcntr.mfg_root = workschd.mfg_root and workcntr.mfg_proc = workschd.mfg_proc", SqlQuote(rStmt.fetch("workcenter")))))
-							m_line = string.Format("%09MO:none%09%09  ---");
+							m_line = "%09MO:none%09%09  ---";
 						else
 							m_line = string.Format("%09MO:{0}.{1} {2}", mStmt.fetch("mfg_root"), mStmt.fetch("mfg_proc"), mStmt.fetch("status"));
 
@@ -633,7 +631,7 @@ namespace GarmeZo
 				                            SqlQuote(empStmt.fetch("workcenter"))));
 				string sline;
 				if(!mf)
-					sline = string.Format("%09MO:none%09%09  ---");
+					sline = "%09MO:none%09%09  ---";
 				else
 					sline = string.Format("%09MO:{0}.{1} {2}", mStmt.fetch("mfg_root"), mStmt.fetch("mfg_proc"), mStmt.fetch("status"));
 
@@ -658,7 +656,7 @@ namespace GarmeZo
 			                        	 mStmt.fetch("mfg_proc"),
 		        	                    mStmt.fetch("status"));
 						else
-							sline = string.Format("%09MO:none%09%09  ---");
+							sline = "%09MO:none%09%09  ---";
 						AddToDownload("{0}/%09Work Center:{1}{2}%09{3} {4}%0D/",
 						              m_station,
 						              rStmt.fetch("workcenter"),
@@ -869,30 +867,30 @@ namespace GarmeZo
 		/// </summary>
 		void AddWorkData(int m_ocount, string status, string reason, SqlStmt stmtSchd, SqlStmt stmtCntr, bool alwaysAdd) {
 			if (m_ocount > 0 || alwaysAdd) {
-				SqlHelper upStmt = new SqlHelper(SqlHelper.dbType.SqlServer);
+				SqlHelper helper = new SqlHelper(SqlHelper.dbType.SqlServer);
 				SqlStmt rStmt = new SqlStmt(mConn);
 
 				// This must run before the edate and etime are taken, because it can move
 				// xdata.Date forward to the job start and keep the interval from being negative.
 				ChkMTime(stmtSchd);
 
-				upStmt.Clear();
-				upStmt.Add("workcenter", stmtCntr.fetch("workcenter"));
-				upStmt.Add("mfg_root", stmtCntr.fetch("mfg_root"));
-				upStmt.Add("mfg_proc", stmtCntr.fetch("mfg_proc"));
+				helper.Clear();
+				helper.Add("workcenter", stmtCntr.fetch("workcenter"));
+				helper.Add("mfg_root", stmtCntr.fetch("mfg_root"));
+				helper.Add("mfg_proc", stmtCntr.fetch("mfg_proc"));
 
-				upStmt.Add("sdate", stmtSchd.dtfetch("sdate").Date);
-				upStmt.Add("stime", stmtSchd.ifetch("stime"));
+				helper.Add("sdate", stmtSchd.dtfetch("sdate").Date);
+				helper.Add("stime", stmtSchd.ifetch("stime"));
 
-				upStmt.Add("edate", xdata.Date.Date);
-				upStmt.Add("etime", MyConvert.HrMin(xdata.Date));
-				upStmt.Add("status", status);
-				upStmt.Add("count", m_ocount);
+				helper.Add("edate", xdata.Date.Date);
+				helper.Add("etime", MyConvert.HrMin(xdata.Date));
+				helper.Add("status", status);
+				helper.Add("count", m_ocount);
 
 				double m_wts = MyConvert.CalcWeight(m_ocount, stmtCntr, stmtSchd);
-				upStmt.Add("weight", m_wts);
-				upStmt.Add("reason", reason);
-				rStmt.DoSQL(upStmt.BuildInsert("INSERT INTO workdata"));
+				helper.Add("weight", m_wts);
+				helper.Add("reason", reason);
+				rStmt.DoSQL(helper.BuildInsert("INSERT INTO workdata"));
 
 				rStmt.Close();
 			}
@@ -937,7 +935,7 @@ namespace GarmeZo
 
 			string m_wcntr;
 			string m_moroot, m_moproc;
-			int m_odonem, m_ofrom;
+			int m_schdid, m_ofrom;
 			bool gotjob;
 
 			switch (m_subtype) {
@@ -951,7 +949,7 @@ namespace GarmeZo
 					m_moroot = data.Substring(38, 8);
 					m_moproc = data.Substring(50, 2);
 
-					m_odonem = -1;
+					m_schdid = -1;
 					gotjob = true;
 
 					// This first looks for the job on the work center itself. When it is not
@@ -983,7 +981,7 @@ namespace GarmeZo
 			                Global.messLog.Flush("New job {0}", query);
 							upStmt.DoSQL(query);
 							upStmt.DoSQL("SELECT IDENT_CURRENT ('workschd') AS ident");
-							m_odonem = upStmt.ifetch("ident");
+							m_schdid = upStmt.ifetch("ident");
 						}
 					}
 
@@ -991,8 +989,8 @@ namespace GarmeZo
 						// For an existing schedule row, the id comes from the lookup, before mStmt
 						// is reused for a mounted job. For a copied row it was already set from
 						// the new identity.
-						if (m_odonem == -1)
-							m_odonem = mStmt.ifetch("id");
+						if (m_schdid == -1)
+							m_schdid = mStmt.ifetch("id");
 
 						// The "D" reading is used as the count left on the machine from the
 						// previous job.
@@ -1012,8 +1010,6 @@ namespace GarmeZo
 								if (mStmt.fetch("status").StartsWith("A"))
 									m_ast += m_ofrom;
 
-								int m_id = mStmt.ifetch("id");
-
 								helper.Clear();
 								helper.Add("sdate", "null", false);
 								helper.Add("stime", 0);
@@ -1022,7 +1018,7 @@ namespace GarmeZo
 								helper.Add("act_count", m_ast);
 								helper.Add("count", 0);
 								helper.Add("reason", m_reason);
-								upStmt.DoSQL(helper.BuildUpdate("UPDATE workschd", string.Format("WHERE id = {0}", m_id)));
+								upStmt.DoSQL(helper.BuildUpdate("UPDATE workschd", string.Format("WHERE id = {0}", mStmt.ifetch("id"))));
 
 								Symix.Write(xdata, "J3", "Funct 9", rStmt);
 								Symix.Write(xdata, "J4", "Funct 10", rStmt);
@@ -1079,7 +1075,7 @@ namespace GarmeZo
 						helper.Add("status", "S01");
 						helper.Add("count", 0);
 						helper.Add("reason", "Set-up Default");
-						string query = helper.BuildUpdate("UPDATE workschd", string.Format("WHERE id = {0}", m_odonem));
+						string query = helper.BuildUpdate("UPDATE workschd", string.Format("WHERE id = {0}", m_schdid));
                         Global.messLog.Flush("Set-up {0}", query);
 						upStmt.DoSQL(query);
 
@@ -1087,8 +1083,7 @@ namespace GarmeZo
 						helper.Add("mfg_root", m_moroot);
 						helper.Add("mfg_proc", m_moproc);
 
-						int m_wcid = rStmt.ifetch("id");
-						string query2 = helper.BuildUpdate("UPDATE workcntr", string.Format("WHERE id = {0}", m_wcid));
+						string query2 = helper.BuildUpdate("UPDATE workcntr", string.Format("WHERE id = {0}", rStmt.ifetch("id")));
                         Global.messLog.Flush("Set {0}", query2);
 						upStmt.DoSQL(query2);
 						m_line = string.Format("Y{0}MO <{1} {2}>% On {3}.", m_empName, m_moroot, m_moproc, rStmt.fetch("descript"));
@@ -1260,14 +1255,14 @@ namespace GarmeZo
 		/// 5 - 60 gives 45.
 		/// </summary>
 		string ProcFormat2(SqlStmt routee, double m_done, double m_done_prev, double m_out_prev) {
-			double m_note = m_done + routee.dfetch("qty_done");
+			double m_total = m_done + routee.dfetch("qty_done");
 			double m_avail = m_done_prev + routee.dfetch("qty_in") - m_out_prev -
 							(m_done + routee.dfetch("qty_done"));
 			string buffer = string.Format("{0}/{1} {2}%09%09 Total: {3}     Available:{4}",
 						  m_station,
 						  routee.fetch("mfg_proc"),
 						  routee.fetch("workcenter"),
-						  m_note.ToString("#####0"),
+						  m_total.ToString("#####0"),
 						  m_avail.ToString("#####0"));
 			return buffer;
 		}
@@ -1351,9 +1346,8 @@ namespace GarmeZo
 
 			if (rStmt.DoSQL(string.Format("SELECT * FROM jobe WHERE mfg_root = '{0}'", SqlQuote(m_moroot)))) {
 				string m_fmt = " Job: {0}      Qty: {1}      Heat: {2}%0D%0A";
-				string x1 = MyConvert.Left(rStmt.fetch("mfg_root"),8);
 				string m_buf = string.Format(m_fmt,
-							  x1,
+							  MyConvert.Left(rStmt.fetch("mfg_root"),8),
 							  rStmt.dfetch("qty_order").ToString("###,##0.000"),
 							  MyConvert.Left(rStmt.fetch("heat"),12));
 				

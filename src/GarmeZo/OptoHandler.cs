@@ -144,7 +144,7 @@ namespace GarmeZo
                 helper.Add("etime", cdata.EndTime);
                 helper.Add("status", stmtSchd.fetch("status"));
                 helper.Add("count", cdata.Count);
-                double weight = NorleRio.MyConvert.CalcWeight((double)cdata.Count, stmtCntr, stmtSchd);
+                double weight = NorleRio.MyConvert.CalcWeight(cdata.Count, stmtCntr, stmtSchd);
                 helper.Add("weight", weight);
                 helper.Add("reason", stmtSchd.fetch("reason"));
                 string upd = helper.BuildInsert("INSERT INTO workdata");
@@ -405,7 +405,7 @@ namespace GarmeZo
 
         public bool OptoReset(string p_action)
         {
-            bool top = true;
+            bool ok = true;
             NorleRio.SqlStmt optoCntrlr = new NorleRio.SqlStmt(mConn);
 
             try
@@ -450,7 +450,7 @@ namespace GarmeZo
                             {
                                 if (!OptoPoll(out done))
                                 {
-                                    top = false;
+                                    ok = false;
                                     break;
                                 }
                                 if (done) break;
@@ -467,13 +467,13 @@ namespace GarmeZo
             catch (Exception ex)
             {
                 Global.messLog.Flush("OptoReset Excp:" + ex.Message);
-                top = false;
+                ok = false;
             }
 
             Global.messLog.Flush("Opto Reset Complete");
             optoCntrlr.Close();
 
-            return top;
+            return ok;
         }
 
 

@@ -32,8 +32,8 @@ namespace GarmeZo
             // this must run after the matching workdata insert and reads whatever identity is
             // current at that moment.
             stmt.DoSQL("SELECT IDENT_CURRENT ('workdata') AS ident");
-            int download_id = (int)stmt.ifetch("ident");
-            stmt.DoSQL(string.Format("SELECT * FROM workdata WHERE id = {0}", download_id));
+            int workdata_id = stmt.ifetch("ident");
+            stmt.DoSQL(string.Format("SELECT * FROM workdata WHERE id = {0}", workdata_id));
 
             string str = p_type;
             string cdate;
