@@ -154,9 +154,7 @@ namespace NorleRio
         }
         public static double CalcWeight(double cnt, SqlStmt stmtCnv, SqlStmt stmtStrnd)
         {
-            // The dfetch results are unboxed straight to double, so a column of any other type
-            // throws InvalidCastException.
-            return CalcWeight(cnt, (double)stmtCnv.dfetch("conversion"), (double)stmtStrnd.dfetch("strand"));
+            return CalcWeight(cnt, stmtCnv.dfetch("conversion"), stmtStrnd.dfetch("strand"));
         }
         public static string GetCTimeStr(DateTime dt)
         {
@@ -525,12 +523,11 @@ namespace NorleRio
                     else
                         sch = string.Empty;
 
-                    string tn = "TABLE_NAME";
                     bool isT = true;
                     if (!view)
                         isT = mDr.sfetch("TABLE_TYPE").ToLower() != "view";
                     if (isT)
-                        ts.Add(sch + mDr.sfetch(tn));
+                        ts.Add(sch + mDr.sfetch("TABLE_NAME"));
                 } //foreach
                 dt = null;
             }
@@ -571,7 +568,7 @@ namespace NorleRio
             bld.ConnectionString = ConnectionData;
             foreach (string key in bld.Keys)
             {
-                if (((string)key).ToLower() == "user id" || ((string)key).ToLower() == "uid")
+                if (key.ToLower() == "user id" || key.ToLower() == "uid")
                     return (string)bld[key];
             }
             return string.Empty;
