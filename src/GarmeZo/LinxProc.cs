@@ -17,6 +17,7 @@ namespace GarmeZo
 		const string DATE_STR			= "yyyy-MM-dd";
 		const string FOX_DATE_STR		= "MM/dd/yy";
 		const string CDATE_FMT			= "MMddyy";
+		const string NO_MO_LINE		= "%09MO:none%09%09  ---";
 
 		string m_station;
 		string m_type, m_subtype;
@@ -604,7 +605,7 @@ namespace GarmeZo
 					string m_line;
 					while (more) {
 						if (!mStmt.DoSQL(string.Format("SELECT * FROM workcntr, workschd WHERE workcntr.workcenter = '{0}' and workcntr.workcenter = workschd.workcenter and  workcntr.mfg_root = workschd.mfg_root and workcntr.mfg_proc = workschd.mfg_proc", SqlQuote(rStmt.fetch("workcenter")))))
-							m_line = "%09MO:none%09%09  ---";
+							m_line = NO_MO_LINE;
 						else
 							m_line = string.Format("%09MO:{0}.{1} {2}", mStmt.fetch("mfg_root"), mStmt.fetch("mfg_proc"), mStmt.fetch("status"));
 
@@ -631,7 +632,7 @@ namespace GarmeZo
 				                            SqlQuote(empStmt.fetch("workcenter"))));
 				string sline;
 				if(!mf)
-					sline = "%09MO:none%09%09  ---";
+					sline = NO_MO_LINE;
 				else
 					sline = string.Format("%09MO:{0}.{1} {2}", mStmt.fetch("mfg_root"), mStmt.fetch("mfg_proc"), mStmt.fetch("status"));
 
@@ -656,7 +657,7 @@ namespace GarmeZo
 			                        	 mStmt.fetch("mfg_proc"),
 		        	                    mStmt.fetch("status"));
 						else
-							sline = "%09MO:none%09%09  ---";
+							sline = NO_MO_LINE;
 						AddToDownload("{0}/%09Work Center:{1}{2}%09{3} {4}%0D/",
 						              m_station,
 						              rStmt.fetch("workcenter"),
@@ -1256,8 +1257,7 @@ namespace GarmeZo
 		/// </summary>
 		string ProcFormat2(SqlStmt routee, double m_done, double m_done_prev, double m_out_prev) {
 			double m_total = m_done + routee.dfetch("qty_done");
-			double m_avail = m_done_prev + routee.dfetch("qty_in") - m_out_prev -
-							(m_done + routee.dfetch("qty_done"));
+			double m_avail = m_done_prev + routee.dfetch("qty_in") - m_out_prev - m_total;
 			string buffer = string.Format("{0}/{1} {2}%09%09 Total: {3}     Available:{4}",
 						  m_station,
 						  routee.fetch("mfg_proc"),
